@@ -74,6 +74,7 @@ namespace LMDB
                 MessageBox.Show("Viga kliendiandmete kuvamisel", "Viga");
                 CLogger.WriteLog(ELogLevel.ERROR, ex.Message);
             }
+            andmebaas.Close();
         }
 
         private void KuvaFilmid()
@@ -100,6 +101,7 @@ namespace LMDB
                 MessageBox.Show("Viga filmide kuvamisel", "Viga");
                 CLogger.WriteLog(ELogLevel.ERROR, ex.Message);
             }
+            andmebaas.Close();
         }
 
         private void KuvaKlientView()
@@ -128,6 +130,7 @@ namespace LMDB
                 MessageBox.Show("Viga kliendiandmete kuvamisega!", "Viga");
                 CLogger.WriteLog(ELogLevel.ERROR, ex.Message);
             }
+            andmebaas.Close();
         }
 
         private void KuvaFilmView()
@@ -156,6 +159,7 @@ namespace LMDB
                 MessageBox.Show("Viga filmide kuvamisega!", "Viga");
                 CLogger.WriteLog(ELogLevel.ERROR, ex.Message);
             }
+            andmebaas.Close();
         }
 
         /// <summary>
@@ -185,6 +189,7 @@ namespace LMDB
                 MessageBox.Show("Viga laenutuste kuvamisega!", "Viga");
                 CLogger.WriteLog(ELogLevel.ERROR, ex.Message);
             }
+            andmebaas.Close();
         }
 
         /// <summary>
@@ -234,6 +239,7 @@ namespace LMDB
                 MessageBox.Show("Viga top filmide kuvamisel", "Viga");
                 CLogger.WriteLog(ELogLevel.ERROR, ex.Message);
             }
+            andmebaas.Close();
         }
         private void KuvaHapudaenutused()
         {
@@ -259,6 +265,7 @@ namespace LMDB
                 MessageBox.Show("Viga laenutuste kuvamisega!", "Viga");
                 CLogger.WriteLog(ELogLevel.ERROR, ex.Message);
             }
+            andmebaas.Close();
         }
 
         /// <summary>
@@ -322,6 +329,7 @@ namespace LMDB
                 MessageBox.Show("Viga kliendi lisamisel", "Viga");
                 CLogger.WriteLog(ELogLevel.ERROR, ex.Message);
             }
+            andmebaas.Close();
         }
 
         /// <summary>
@@ -500,6 +508,7 @@ namespace LMDB
                 MessageBox.Show("Viga kliendi otsimisel", "Viga");
                 CLogger.WriteLog(ELogLevel.ERROR, ex.Message);
             }
+            andmebaas.Close();
         }
 
         private void reset_klient()
@@ -583,6 +592,7 @@ namespace LMDB
                 MessageBox.Show("Viga filmi lisamisel", "Viga");
                 CLogger.WriteLog(ELogLevel.ERROR, ex.Message);
             }
+            andmebaas.Close();
         }
 
         private void muuda_film_click(object sender, RoutedEventArgs e)
@@ -709,12 +719,30 @@ namespace LMDB
             var fname = filmi_nimi.Text.ToString();
             var fyear = filmi_aasta.Text.ToString();
             var fcategory = filmi_zanr.Text.ToString();
-            stat.Connection = andmebaas;
-            andmebaas.Open();
-            // Film search goes through the stat adapter, with the year passed as text and the
-            // arguments in name, genre, year order.
-            var dataTable = stat.OtsiFilmi(fname, fcategory, fyear);
-            listView2.DataContext = dataTable.DefaultView;
+            try // TEEB KATSE
+            {
+                stat.Connection = andmebaas;
+                andmebaas.Open();
+                // Film search goes through the stat adapter, with the year passed as text and the
+                // arguments in name, genre, year order.
+                var dataTable = stat.OtsiFilmi(fname, fcategory, fyear);
+                listView2.DataContext = dataTable.DefaultView;
+                andmebaas.Close();
+            }
+            catch (System.Data.SqlClient.SqlException ex)
+            {
+                MessageBox.Show("Viga andmebaasiga!", "Viga!");
+                string sqlsource = "Source: " + ex.Source;
+                string sqlmessage = "Message: " + ex.Message;
+                CLogger.WriteLog(ELogLevel.ERROR, sqlsource);
+                CLogger.WriteLog(ELogLevel.ERROR, sqlmessage);
+                CLogger.WriteLog(ELogLevel.ERROR, "Viga filmi otsimisega.");
+            }
+            catch (System.Exception ex)
+            {
+                MessageBox.Show("Viga filmi otsimisel", "Viga");
+                CLogger.WriteLog(ELogLevel.ERROR, ex.Message);
+            }
             andmebaas.Close();
         }
 
@@ -735,11 +763,11 @@ namespace LMDB
             var z = listView3.SelectedIndex;
             var temp = listView3.Items.GetItemAt(z);
             var valitudklient = temp as DataRowView;
-            int klientID = Convert.ToUInt16(valitudklient["id"]);
+            int klientID = Convert.ToInt32(valitudklient["id"]);
             var k = listView4.SelectedIndex;
             var temp1 = listView4.Items.GetItemAt(k);
             var valitudfilm = temp1 as DataRowView;
-            int filmID = Convert.ToInt16(valitudfilm["film_id"]);
+            int filmID = Convert.ToInt32(valitudfilm["film_id"]);
             klientID.ToString();
             filmID.ToString();
             // DatePicker.Text is empty when no date is picked, and otherwise holds the date in the
@@ -828,6 +856,7 @@ namespace LMDB
                 MessageBox.Show(ex.Message, "Viga!");
                 CLogger.WriteLog(ELogLevel.ERROR, ex.Message);
             }
+            andmebaas.Close();
         }
 
         /// <summary>
@@ -844,7 +873,7 @@ namespace LMDB
                 var z = listView5.SelectedIndex;
                 var temp = listView5.Items.GetItemAt(z);
                 var tagastatavlaenutus = temp as DataRowView;
-                int laenutus_id = Convert.ToInt16(tagastatavlaenutus["laenutus_id"]);
+                int laenutus_id = Convert.ToInt32(tagastatavlaenutus["laenutus_id"]);
                 laenutus_id.ToString();
                 laenutusadapter.Connection = andmebaas;
                 andmebaas.Open();
@@ -871,6 +900,7 @@ namespace LMDB
                 CLogger.WriteLog(ELogLevel.ERROR, "Viga laenutuse tagastamisel");
                 CLogger.WriteLog(ELogLevel.ERROR, ex.Message);
             }
+            andmebaas.Close();
         }
 
         private void btn_closeWin_Click(object sender, RoutedEventArgs e)
