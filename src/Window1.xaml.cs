@@ -207,7 +207,7 @@ namespace LMDB
             // Top rentals and overdue loans are reloaded too, because loans and returns change
             // both lists.
             KuvaTop();
-            KuvaHapudaenutused();
+            KuvaHapudLaenutused();
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace LMDB
         {
             try // TEEB KATSE
             {
-                // KuvaTop and KuvaHapudaenutused share the stat adapter and run one after the
+                // KuvaTop and KuvaHapudLaenutused share the stat adapter and run one after the
                 // other, each opening and closing the connection itself.
                 stat.Connection = andmebaas;
                 andmebaas.Open();
@@ -241,7 +241,7 @@ namespace LMDB
             }
             andmebaas.Close();
         }
-        private void KuvaHapudaenutused()
+        private void KuvaHapudLaenutused()
         {
             try // TEEB KATSE
             {
@@ -546,9 +546,9 @@ namespace LMDB
         private void lisa_film_click(object sender, RoutedEventArgs e)
         {
             var fname = filmi_nimi.Text.ToString();
-            // flength holds the year field's text. It is converted to int only after aastaIsValid
+            // fyear holds the year field's text. It is converted to int only after aastaIsValid
             // has passed.
-            var flength = filmi_aasta.Text.ToString();
+            var fyear = filmi_aasta.Text.ToString();
             var fcategory = filmi_zanr.Text.ToString();
             if (!TextBoxExtension.FilmIsValid(filmi_nimi))
             {
@@ -557,7 +557,7 @@ namespace LMDB
             }
             if (!TextBoxExtension.aastaIsValid(filmi_aasta))
             {
-                CLogger.WriteLog(ELogLevel.WARN, "Filmi ei saa lisada, aasta " + flength + " ei vasta nõuetele!");
+                CLogger.WriteLog(ELogLevel.WARN, "Filmi ei saa lisada, aasta " + fyear + " ei vasta nõuetele!");
                 return;
             }
 
@@ -566,17 +566,17 @@ namespace LMDB
                 filmadapter.Connection = andmebaas;
                 andmebaas.Open();
                 int max_id = Convert.ToInt32(filmadapter.Unikaalne()) + 1;
-                int flenth_int = Convert.ToInt32(flength);
+                int intyear = Convert.ToInt32(fyear);
                 // LisaFilm takes id, name, genre, year. UuendaFilmi takes name, genre, year, id,
                 // so the argument order differs between the two.
-                filmadapter.LisaFilm(max_id, fname, fcategory, flenth_int);
+                filmadapter.LisaFilm(max_id, fname, fcategory, intyear);
                 andmebaas.Close();
                 RefreshData();
                 filmi_nimi.Clear();
                 filmi_aasta.Clear();
                 filmi_zanr.Clear();
                 filmi_id.Clear();
-                CLogger.WriteLog(ELogLevel.INFO, "Andmebaasi lisati film: " + fname + " " + flength + " " + fcategory);
+                CLogger.WriteLog(ELogLevel.INFO, "Andmebaasi lisati film: " + fname + " " + fyear + " " + fcategory);
             }
             catch (System.Data.SqlClient.SqlException ex)
             {
@@ -819,8 +819,8 @@ namespace LMDB
                 andmebaas.Close();
                 // A value of 2 or less lets the loan go ahead and 3 or more stops it. For example,
                 // 2 passes and 3 is refused.
-                var Lisliba = Convert.ToInt16(scalar);
-                if(Lisliba > 2) // kahele piiranguid pole
+                var laenutusteArv = Convert.ToInt16(scalar);
+                if(laenutusteArv > 2) // kahele piiranguid pole
                 {
                     MessageBox.Show("Ahnepäts!");
                     return;
@@ -830,8 +830,8 @@ namespace LMDB
                 andmebaas.Open();
                 // The loan id follows the same rule as customer and film ids: the value from
                 // Unikaalne plus one, so 7 gives 8.
-                int med_id = Convert.ToInt32(laenutusadapter.Unikaalne()) + 1; // unikaalne laenutuse id
-                laenutusadapter.LisaLaenutus(med_id, klientID, filmID, Convert.ToDateTime(tagastus));
+                int max_id = Convert.ToInt32(laenutusadapter.Unikaalne()) + 1; // unikaalne laenutuse id
+                laenutusadapter.LisaLaenutus(max_id, klientID, filmID, Convert.ToDateTime(tagastus));
                 // The film's state is changed right after the loan row is inserted, on the same
                 // open connection.
                 laenutusadapter.MuudaFilmiOlekut(filmID);

@@ -64,12 +64,12 @@ namespace LMDB.Tests
         {
             return Ava(() =>
             {
-                int med_id = Convert.ToInt32(laenutusadapter.Unikaalne()) + 1;
-                laenutusadapter.LisaLaenutus(med_id, klientID, filmID, tagastus);
+                int max_id = Convert.ToInt32(laenutusadapter.Unikaalne()) + 1;
+                laenutusadapter.LisaLaenutus(max_id, klientID, filmID, tagastus);
                 laenutusadapter.MuudaFilmiOlekut(filmID);
                 Assert.NotEmpty(filmadapter.LeiaFilm(filmID).ToString());
                 Assert.NotEmpty(klientadapter.LeiaKlient(klientID).ToString());
-                return med_id;
+                return max_id;
             });
         }
 
