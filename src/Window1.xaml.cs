@@ -760,16 +760,10 @@ namespace LMDB
                 MessageBox.Show("Viga: Kontrolli kas Klient, Film ja Tagastus kuupäev on valitud!");
                 return;
             }
-            var z = listView3.SelectedIndex;
-            var temp = listView3.Items.GetItemAt(z);
-            var valitudklient = temp as DataRowView;
+            var valitudklient = listView3.Items.GetItemAt(listView3.SelectedIndex) as DataRowView;
             int klientID = Convert.ToInt32(valitudklient["id"]);
-            var k = listView4.SelectedIndex;
-            var temp1 = listView4.Items.GetItemAt(k);
-            var valitudfilm = temp1 as DataRowView;
+            var valitudfilm = listView4.Items.GetItemAt(listView4.SelectedIndex) as DataRowView;
             int filmID = Convert.ToInt32(valitudfilm["film_id"]);
-            klientID.ToString();
-            filmID.ToString();
             // DatePicker.Text is empty when no date is picked, and otherwise holds the date in the
             // current culture's format. It is parsed back with Convert.ToDateTime under the same
             // culture.
@@ -814,7 +808,6 @@ namespace LMDB
 
                 stat.Connection = andmebaas;
                 andmebaas.Open();
-                stat.KontrolliMaxLaenutusi(klientID);
                 var scalar = stat.KontrolliMaxLaenutusi(klientID);
                 andmebaas.Close();
                 // A value of 2 or less lets the loan go ahead and 3 or more stops it. For example,
@@ -870,20 +863,16 @@ namespace LMDB
             {
                 // With no row selected SelectedIndex is -1 and GetItemAt throws, so the general
                 // catch below doubles as the "select a loan" message.
-                var z = listView5.SelectedIndex;
-                var temp = listView5.Items.GetItemAt(z);
-                var tagastatavlaenutus = temp as DataRowView;
+                var tagastatavlaenutus = listView5.Items.GetItemAt(listView5.SelectedIndex) as DataRowView;
                 int laenutus_id = Convert.ToInt32(tagastatavlaenutus["laenutus_id"]);
-                laenutus_id.ToString();
                 laenutusadapter.Connection = andmebaas;
                 andmebaas.Open();
-                int id = Convert.ToInt32(laenutus_id);
                 // The return date is the local current time at the moment of the click.
                 var tag_kuup = DateTime.Now;
-                laenutusadapter.TagastaFilm(tag_kuup, id); // sisestab laenutusele tagastuse kuupäeva
+                laenutusadapter.TagastaFilm(tag_kuup, laenutus_id); // sisestab laenutusele tagastuse kuupäeva
                 // This call gets the loan id, not a film id, and runs after the return date is set
                 // on the same loan.
-                laenutusadapter.MuudaFilmiOlekSaadavaks(id); // muudaks saadaval filmile
+                laenutusadapter.MuudaFilmiOlekSaadavaks(laenutus_id); // muudaks saadaval filmile
                 MessageBox.Show("Tagastatud");
                 andmebaas.Close();
                 RefreshData();
@@ -925,9 +914,7 @@ namespace LMDB
                 MessageBox.Show("Palun vali üle aja läinud tagastus!");
                 return;
             }
-            int z = listView7.SelectedIndex;
-            var temp = listView7.Items.GetItemAt(z);
-            var üleaja = temp as DataRowView;
+            var üleaja = listView7.Items.GetItemAt(listView7.SelectedIndex) as DataRowView;
             // The e-mail address comes from the selected overdue row's email column. An empty
             // address stops the send.
             string mail = Convert.ToString(üleaja["email"]);
