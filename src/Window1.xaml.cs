@@ -275,9 +275,9 @@ namespace LMDB
         /// <param name="e"></param>
         private void lisa_klient_Click(object sender, RoutedEventArgs e)
         {
-            var fname = eesnimi.Text.ToString();
-            var lname = perenimi.Text.ToString();
-            var email = mail.Text.ToString();
+            var fname = eesnimi.Text;
+            var lname = perenimi.Text;
+            var email = mail.Text;
             if (!TextBoxExtension.NimiIsValid(eesnimi))
             {
                 CLogger.WriteLog(ELogLevel.WARN, "Klienti ei saa lisada, eesnimi on tühi või sisaldab erimärke!");
@@ -352,10 +352,10 @@ namespace LMDB
         /// <param name="e"></param>
         private void button_Kustuta(object sender, RoutedEventArgs e)
         {
-            var id_ = id.Text.ToString();
-            var fname = eesnimi.Text.ToString();
-            var lname = perenimi.Text.ToString();
-            var email = mail.Text.ToString();
+            var id_ = id.Text;
+            var fname = eesnimi.Text;
+            var lname = perenimi.Text;
+            var email = mail.Text;
             // The id box is bound to listView1's selected row. Empty text means no customer is
             // selected.
             if (string.IsNullOrWhiteSpace(id_))
@@ -416,10 +416,10 @@ namespace LMDB
         /// <param name="e"></param>
         private void Muuda_Click(object sender, RoutedEventArgs e)
         {
-            var fname = eesnimi.Text.ToString();
-            var lname = perenimi.Text.ToString();
-            var email = mail.Text.ToString();
-            var id_ = id.Text.ToString();
+            var fname = eesnimi.Text;
+            var lname = perenimi.Text;
+            var email = mail.Text;
+            var id_ = id.Text;
             if (!TextBoxExtension.NimiIsValid(eesnimi))
             {
                 CLogger.WriteLog(ELogLevel.WARN, "Kliendi andmeid ei saa muuta, eesnimi " + fname + " on tühi või sisaldab erimärke!");
@@ -481,9 +481,9 @@ namespace LMDB
 
         private void button_Otsi(object sender, RoutedEventArgs e)
         {
-            string fname = eesnimi.Text.ToString();
-            string lname = perenimi.Text.ToString();
-            string email = mail.Text.ToString();
+            string fname = eesnimi.Text;
+            string lname = perenimi.Text;
+            string email = mail.Text;
             try // TEEB KATSE
             {
                 klientadapter.Connection = andmebaas;
@@ -545,11 +545,11 @@ namespace LMDB
 
         private void lisa_film_click(object sender, RoutedEventArgs e)
         {
-            var fname = filmi_nimi.Text.ToString();
+            var fname = filmi_nimi.Text;
             // fyear holds the year field's text. It is converted to int only after aastaIsValid
             // has passed.
-            var fyear = filmi_aasta.Text.ToString();
-            var fcategory = filmi_zanr.Text.ToString();
+            var fyear = filmi_aasta.Text;
+            var fcategory = filmi_zanr.Text;
             if (!TextBoxExtension.FilmIsValid(filmi_nimi))
             {
                 CLogger.WriteLog(ELogLevel.WARN, "Filmi ei saa lisada, nimi " + fname + " on tühi!");
@@ -597,10 +597,10 @@ namespace LMDB
 
         private void muuda_film_click(object sender, RoutedEventArgs e)
         {
-            var fname = filmi_nimi.Text.ToString();
-            var fyear = filmi_aasta.Text.ToString();
-            var fcategory = filmi_zanr.Text.ToString();
-            var id_ = filmi_id.Text.ToString();
+            var fname = filmi_nimi.Text;
+            var fyear = filmi_aasta.Text;
+            var fcategory = filmi_zanr.Text;
+            var id_ = filmi_id.Text;
             if (!TextBoxExtension.FilmIsValid(filmi_nimi))
             {
                 CLogger.WriteLog(ELogLevel.WARN, "Filmi ei saa muuta, filmi nimi on tühi.");
@@ -660,10 +660,10 @@ namespace LMDB
 
         private void kustuta_film_click(object sender, RoutedEventArgs e)
         {
-            var fname = filmi_nimi.Text.ToString();
-            var fyear = filmi_aasta.Text.ToString();
-            var fcategory = filmi_zanr.Text.ToString();
-            var id_ = filmi_id.Text.ToString();
+            var fname = filmi_nimi.Text;
+            var fyear = filmi_aasta.Text;
+            var fcategory = filmi_zanr.Text;
+            var id_ = filmi_id.Text;
             if (string.IsNullOrWhiteSpace(id_))
             {
                 MessageBox.Show("Vali Film!");
@@ -716,9 +716,9 @@ namespace LMDB
 
         private void otsi_filmi_click(object sender, RoutedEventArgs e)
         {
-            var fname = filmi_nimi.Text.ToString();
-            var fyear = filmi_aasta.Text.ToString();
-            var fcategory = filmi_zanr.Text.ToString();
+            var fname = filmi_nimi.Text;
+            var fyear = filmi_aasta.Text;
+            var fcategory = filmi_zanr.Text;
             try // TEEB KATSE
             {
                 stat.Connection = andmebaas;
@@ -767,7 +767,7 @@ namespace LMDB
             // DatePicker.Text is empty when no date is picked, and otherwise holds the date in the
             // current culture's format. It is parsed back with Convert.ToDateTime under the same
             // culture.
-            string tagastus = datePicker1.Text.ToString();
+            string tagastus = datePicker1.Text;
             if (!TextBoxExtension.LaenutusIsValid(tagastus))
             {
                 MessageBox.Show("Viga: Kontrolli kas Klient, Film ja Tagastus kuupäev on valitud!");
@@ -954,7 +954,7 @@ namespace LMDB
                         Host = emaildata.Host,
                         Port = Convert.ToInt32(emaildata.Port),
                         Subject = emaildata.Subject,
-                        Body = email_content.Text.ToString(),
+                        Body = email_content.Text,
                     };
 
                     // The inner try reports a send failure on its own, so it is not shown as a
