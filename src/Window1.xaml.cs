@@ -58,7 +58,6 @@ namespace LMDB
                 // The ListView's ItemsSource binds to its DataContext, so replacing the view here
                 // is all that is needed to redraw the list.
                 listView1.DataContext = dataTable.DefaultView;
-                andmebaas.Close();
             }
             catch (System.Data.SqlClient.SqlException ex)
             {
@@ -85,7 +84,6 @@ namespace LMDB
                 andmebaas.Open();
                 var dataTable = filmadapter.GetData();
                 listView2.DataContext = dataTable.DefaultView;
-                andmebaas.Close();
             }
             catch (System.Data.SqlClient.SqlException ex)
             {
@@ -114,7 +112,6 @@ namespace LMDB
                 // tab does not change the loan tab's list.
                 var dataTable = klientadapter.GetKlientView();
                 listView3.DataContext = dataTable.DefaultView;
-                andmebaas.Close();
             }
             catch (System.Data.SqlClient.SqlException ex)
             {
@@ -143,7 +140,6 @@ namespace LMDB
                 // the loan tab's list.
                 var dataTable = filmadapter.GetFilmView();
                 listView4.DataContext = dataTable.DefaultView;
-                andmebaas.Close();
             }
             catch (System.Data.SqlClient.SqlException ex)
             {
@@ -173,7 +169,6 @@ namespace LMDB
                 andmebaas.Open();
                 var dataTable = laenutusadapter.GetLaenutused();
                 listView5.DataContext = dataTable.DefaultView;
-                andmebaas.Close();
             }
             catch (System.Data.SqlClient.SqlException ex)
             {
@@ -223,7 +218,6 @@ namespace LMDB
                 andmebaas.Open();
                 var dataTable = stat.HangiTopLaenutused();
                 listView6.DataContext = dataTable.DefaultView;
-                andmebaas.Close();
             }
             catch (System.Data.SqlClient.SqlException ex)
             {
@@ -249,7 +243,6 @@ namespace LMDB
                 andmebaas.Open();
                 var dataTable = stat.HangiHapudLaenutused();
                 listView7.DataContext = dataTable.DefaultView;
-                andmebaas.Close();
             }
             catch (System.Data.SqlClient.SqlException ex)
             {
@@ -492,7 +485,6 @@ namespace LMDB
                 // customers.
                 var dataTable = klientadapter.OtsiKlient(fname, lname, email);
                 listView1.DataContext = dataTable.DefaultView;
-                andmebaas.Close();
             }
             catch (System.Data.SqlClient.SqlException ex)
             {
@@ -727,7 +719,6 @@ namespace LMDB
                 // arguments in name, genre, year order.
                 var dataTable = stat.OtsiFilmi(fname, fcategory, fyear);
                 listView2.DataContext = dataTable.DefaultView;
-                andmebaas.Close();
             }
             catch (System.Data.SqlClient.SqlException ex)
             {
